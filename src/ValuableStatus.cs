@@ -1,0 +1,10 @@
+namespace EvreVan.REPO.ValuableTracker;
+
+internal enum ValuableStatus
+{
+    Available,
+    InCart,
+    InBox,
+    Sold,
+    Destroyed,
+}
