@@ -239,7 +239,7 @@ internal sealed partial class RoomMapTracker
 
         // Known totals are shown only while this stays false. An incomplete inventory, or any
         // valuable that no room or module footprint claims, turns off known totals for every room.
-        bool membershipComplete = !inventoryComplete;
+        bool membershipIncomplete = !inventoryComplete;
         foreach (RoomValuableLocation valuable in valuables)
         {
             // Valuables without a source are neither counted nor affect totals.
@@ -277,7 +277,7 @@ internal sealed partial class RoomMapTracker
 
             if (!matchedModule)
             {
-                membershipComplete = true;
+                membershipIncomplete = true;
             }
         }
 
@@ -297,7 +297,7 @@ internal sealed partial class RoomMapTracker
                 room.LabelPosition,
                 count.Discovered,
                 count.Total,
-                !membershipComplete && !_uncertainRooms.Contains(room.Id)));
+                !membershipIncomplete && !_uncertainRooms.Contains(room.Id)));
         }
     }
 
