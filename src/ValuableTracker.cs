@@ -366,7 +366,7 @@ internal sealed partial class RoomMapTracker
     {
         float verticalGap = position.y < room.Bounds.min.y ? room.Bounds.min.y - position.y :
             position.y > room.Bounds.max.y ? position.y - room.Bounds.max.y : 0f;
-        float distance = verticalGap * verticalGap + HorizontalDistance(position, room.LabelPosition);
+        float distance = verticalGap * verticalGap + SquaredHorizontalDistance(position, room.LabelPosition);
         int priority = room.Volume.priorityVolume ? room.Volume.priority : int.MinValue;
         int bestPriority = best != null && best.Volume.priorityVolume ? best.Volume.priority : int.MinValue;
         // A priority volume always beats one without (int.MinValue). Within equal priority, the
@@ -388,7 +388,7 @@ internal sealed partial class RoomMapTracker
     {
         float verticalGap = VerticalGap(position.y, room.Bounds);
         float bestVerticalGap = best != null ? VerticalGap(position.y, best.Bounds) : float.PositiveInfinity;
-        float distance = HorizontalDistance(position, room.LabelPosition);
+        float distance = SquaredHorizontalDistance(position, room.LabelPosition);
         int priority = room.Volume.priorityVolume ? room.Volume.priority : int.MinValue;
         int bestPriority = best != null && best.Volume.priorityVolume ? best.Volume.priority : int.MinValue;
         // Unlike Select, the vertical gap ranks first, then priority, horizontal distance and Id.
@@ -407,7 +407,7 @@ internal sealed partial class RoomMapTracker
         return y < bounds.min.y ? bounds.min.y - y : y > bounds.max.y ? y - bounds.max.y : 0f;
     }
 
-    private static float HorizontalDistance(Vector3 a, Vector3 b)
+    private static float SquaredHorizontalDistance(Vector3 a, Vector3 b)
     {
         float dx = a.x - b.x;
         float dz = a.z - b.z;
